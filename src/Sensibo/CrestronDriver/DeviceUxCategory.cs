@@ -1,0 +1,71 @@
+/*
+ * Lists the device categories the driver can declare, exposed to the Crestron SDK through the
+ * entity data type id on the attribute below. Members take implicit values from zero in
+ * declaration order, so inserting one shifts every later value.
+ */
+namespace EvvoNia.Sensibo.CrestronDriver {
+    [global::Crestron.DeviceDrivers.SDK.EntityModel.Attributes.EntityDataTypeAttribute(Id = "crestron:DeviceUxCategory")]
+    public enum DeviceUxCategory {
+        /// <summary>
+        /// Being first, Other is the default value of the enum, which an unset category takes.
+        /// </summary>
+        Other,
+        Amplifier,
+        Appliance,
+        Area,
+        AudioMixer,
+        AudioProcessor,
+        AvReceiver,
+        AvSwitcher,
+        AudioSwitcher,
+        BlurayPlayer,
+        CableBox,
+        Camera,
+        Display,
+        Fan,
+        Fireplace,
+        GameConsole,
+        GarageDoor,
+        Group,
+        Hvac,
+        Intercom,
+        IrrigationSystem,
+        Light,
+        Lock,
+        NetworkRouter,
+        NetworkSwitch,
+        Outlet,
+        Platform,
+        Pool,
+        PoolController,
+        PowerController,
+        Printer,
+        Projector,
+        ProjectorLift,
+        ProjectorScreen,
+        Room,
+        Scene,
+        SecuritySystem,
+        Sensor,
+        Shade,
+        SignagePlayer,
+        Spa,
+        Streamer,
+        Switch,
+        Thermostat,
+        Tuner,
+        Tv,
+        Ventilation,
+        VideoPlayer,
+        VideoProcessor,
+        VideoWallProcessor,
+        VideoWallScreen,
+        VirtualDevice,
+        VoiceAssistant,
+        VolumeControl,
+        Weather,
+        Whiteboard,
+        Window,
+        WirelessAccessPoint,
+    }
+}
