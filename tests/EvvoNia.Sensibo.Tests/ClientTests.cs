@@ -102,7 +102,7 @@ namespace EvvoNia.Sensibo.Tests
 
         private static async Task<SensiboApiException> Fault(Func<CancellationToken, HttpResponseMessage> answer)
         {
-            using (var client = new SensiboClient("key", new Handler(answer), "http://127.0.0.1:1/api/v2", TimeSpan.FromMilliseconds(200)))
+            using (var client = new SensiboClient("key", new Handler(answer), "http://127.0.0.1:1/api/v2", TimeSpan.FromSeconds(1)))
             {
                 return await Assert.ThrowsAsync<SensiboApiException>(() => client.GetPodsAsync());
             }

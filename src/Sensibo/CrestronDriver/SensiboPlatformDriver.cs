@@ -72,8 +72,15 @@ namespace EvvoNia.Sensibo.CrestronDriver
             }
             Status = Strings.Connecting;
             _client = new SensiboClient(_apiKey, null, _baseUrl);
-            _pollTimer = new Timer(_ => RefreshAsync().ContinueWith(t => LogError("Poll failed: " + t.Exception.GetBaseException().Message),
-                TaskContinuationOptions.OnlyOnFaulted), null, TimeSpan.Zero, _pollInterval);
+            _pollTimer = new Timer(_ => Poll(), null, _pollInterval, _pollInterval);
+            Poll();
+        }
+
+        /// <summary>Starts a poll without waiting for it; a fault that is not the cloud's is logged.</summary>
+        private void Poll()
+        {
+            RefreshAsync().ContinueWith(t => LogError("Poll failed: " + t.Exception.GetBaseException().Message),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>Polls the account now: new pods become devices, known ones are updated.</summary>
