@@ -159,11 +159,16 @@ namespace EvvoNia.Sensibo.CrestronDriver
             }
         }
 
+        /// <summary>Keeps the confirmed value on the pod as last polled; a failure is logged.</summary>
         public async Task SetClimateReactAsync(string podId, bool enabled)
         {
             try
             {
                 await _client.SetClimateReactAsync(podId, enabled).ConfigureAwait(false);
+                lock (_sync)
+                {
+                    _pods[podId].ClimateReactEnabled = enabled;
+                }
             }
             catch (Exception ex)
             {
