@@ -87,28 +87,25 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public abstract void Execute(object instance, IReadOnlyDictionary<string, DriverEntityValue> parameters);
     }
 
-    /// <summary>
-    /// extension:doCommand: runs the command named by the "command" parameter, handing on the
-    /// parameters.
-    /// </summary>
-    public sealed class ExtensionDoCommandExecutor : CommandExecutor
+    /// <summary>An extension command, which runs another command of the entity by its id.</summary>
+    public abstract class ExtensionCommandExecutor : CommandExecutor
     {
         private readonly Func<string, CommandExecutor> _getCommand;
         private readonly DriverControllerLogger _logger;
 
-        public ExtensionDoCommandExecutor(Func<string, CommandExecutor> getCommand, DriverControllerLogger logger)
+        protected ExtensionCommandExecutor(Func<string, CommandExecutor> getCommand, DriverControllerLogger logger)
         {
             _getCommand = getCommand;
             _logger = logger;
         }
 
-        public override void Execute(object instance, IReadOnlyDictionary<string, DriverEntityValue> parameters)
+        /// <summary>Runs the command with the parameters; an unknown id is logged.</summary>
+        protected void Run(object instance, string id, IReadOnlyDictionary<string, DriverEntityValue> parameters)
         {
-            var id = parameters["command"].ToString();
             var command = _getCommand(id);
             if (command == null)
             {
-                _logger.Log(LogEntryLevel.Warning, "extension:doCommand: unknown command '" + id + "'.");
+                _logger.Log(LogEntryLevel.Warning, GetType().Name + ": unknown command '" + id + "'.");
                 return;
             }
             command.Execute(instance, parameters);
@@ -116,31 +113,38 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     }
 
     /// <summary>
+    /// extension:doCommand: runs the command named by the "command" parameter, handing on the
+    /// parameters.
+    /// </summary>
+    public sealed class ExtensionDoCommandExecutor : ExtensionCommandExecutor
+    {
+        public ExtensionDoCommandExecutor(Func<string, CommandExecutor> getCommand, DriverControllerLogger logger)
+            : base(getCommand, logger)
+        {
+        }
+
+        public override void Execute(object instance, IReadOnlyDictionary<string, DriverEntityValue> parameters)
+        {
+            Run(instance, parameters["command"].ToString(), parameters);
+        }
+    }
+
+    /// <summary>
     /// extension:setPropertyValue: runs "set" + the property name with its first letter
     /// upper-cased, so isOn runs setIsOn with the "value" parameter.
     /// </summary>
-    public sealed class ExtensionSetPropertyValueExecutor : CommandExecutor
+    public sealed class ExtensionSetPropertyValueExecutor : ExtensionCommandExecutor
     {
-        private readonly Func<string, CommandExecutor> _getCommand;
-        private readonly DriverControllerLogger _logger;
-
         public ExtensionSetPropertyValueExecutor(Func<string, CommandExecutor> getCommand, DriverControllerLogger logger)
+            : base(getCommand, logger)
         {
-            _getCommand = getCommand;
-            _logger = logger;
         }
 
         public override void Execute(object instance, IReadOnlyDictionary<string, DriverEntityValue> parameters)
         {
             var name = parameters["propertyName"].ToString();
-            var id = "set" + char.ToUpperInvariant(name[0]) + name.Substring(1);
-            var command = _getCommand(id);
-            if (command == null)
-            {
-                _logger.Log(LogEntryLevel.Warning, "extension:setPropertyValue: no command '" + id + "'.");
-                return;
-            }
-            command.Execute(instance, new Dictionary<string, DriverEntityValue> { { "value", parameters["value"] } });
+            Run(instance, "set" + char.ToUpperInvariant(name[0]) + name.Substring(1),
+                new Dictionary<string, DriverEntityValue> { { "value", parameters["value"] } });
         }
     }
 

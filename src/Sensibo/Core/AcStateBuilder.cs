@@ -3,56 +3,29 @@
  * works on a clone of the pod's state (or a new one), so the pod itself never changes, and sets the
  * state's temperature unit to the one asked, converting the target when it was in the other unit.
  */
+using System;
+
 namespace EvvoNia.Sensibo.Core
 {
     /// <summary>Monta o acState de cada comando.</summary>
     public static class AcStateBuilder
     {
-        public static AcState SetPower(SensiboPod pod, bool on, string unit)
-        {
-            var state = From(pod, unit);
-            state.On = on;
-            return state;
-        }
+        public static AcState SetPower(SensiboPod pod, bool on, string unit) => From(pod, unit, s => s.On = on);
 
         /// <summary>"off" turns the pod off; any other mode turns it on in that mode.</summary>
-        public static AcState SetMode(SensiboPod pod, string mode, string unit)
+        public static AcState SetMode(SensiboPod pod, string mode, string unit) => From(pod, unit, s =>
         {
-            var state = From(pod, unit);
-            if (mode == "off")
-            {
-                state.On = false;
-            }
-            else
-            {
-                state.On = true;
-                state.Mode = mode;
-            }
-            return state;
-        }
+            s.On = mode != "off";
+            if (s.On) s.Mode = mode;
+        });
 
-        public static AcState SetFanLevel(SensiboPod pod, string fanLevel, string unit)
-        {
-            var state = From(pod, unit);
-            state.FanLevel = fanLevel;
-            return state;
-        }
+        public static AcState SetFanLevel(SensiboPod pod, string fanLevel, string unit) => From(pod, unit, s => s.FanLevel = fanLevel);
 
-        public static AcState SetSwing(SensiboPod pod, string swing, string unit)
-        {
-            var state = From(pod, unit);
-            state.Swing = swing;
-            return state;
-        }
+        public static AcState SetSwing(SensiboPod pod, string swing, string unit) => From(pod, unit, s => s.Swing = swing);
 
-        public static AcState SetTarget(SensiboPod pod, double target, string unit)
-        {
-            var state = From(pod, unit);
-            state.TargetTemperature = target;
-            return state;
-        }
+        public static AcState SetTarget(SensiboPod pod, double target, string unit) => From(pod, unit, s => s.TargetTemperature = target);
 
-        private static AcState From(SensiboPod pod, string unit)
+        private static AcState From(SensiboPod pod, string unit, Action<AcState> change)
         {
             var state = pod.AcState == null ? new AcState() : pod.AcState.Clone();
             if (state.TargetTemperature.HasValue && state.TemperatureUnit != null)
@@ -60,6 +33,7 @@ namespace EvvoNia.Sensibo.Core
                 state.TargetTemperature = PodView.Convert(state.TargetTemperature.Value, state.TemperatureUnit, unit);
             }
             state.TemperatureUnit = unit;
+            change(state);
             return state;
         }
     }
