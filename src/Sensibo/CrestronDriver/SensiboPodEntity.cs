@@ -760,7 +760,10 @@ namespace EvvoNia.Sensibo.CrestronDriver
             // Example: with a range of 16 to 30, a request for 32 becomes 30 and one for 10
             // becomes 16.
             value = Math.Max(_view.SetpointMin, Math.Min(_view.SetpointMax, value));
-            _pendingSetpoint = value;
+            lock (_stateLock)
+            {
+                _pendingSetpoint = value;
+            }
             PublishSetpoint(value);
             // Each call restarts the countdown, so only the last value in a burst reaches
             // FlushSetpoint.
@@ -771,7 +774,11 @@ namespace EvvoNia.Sensibo.CrestronDriver
         {
             // Snapshots the pending value so a newer queue during the await cannot change what is
             // sent.
-            var pending = _pendingSetpoint;
+            double? pending;
+            lock (_stateLock)
+            {
+                pending = _pendingSetpoint;
+            }
             if (pending == null)
             {
                 return;
@@ -783,10 +790,14 @@ namespace EvvoNia.Sensibo.CrestronDriver
                     p => AcStateBuilder.SetTarget(p, pending.Value, ApiUnit),
                     "setpoint " + pending.Value.ToString()).ConfigureAwait(false);
                 // Cleared only if nothing different was queued meanwhile; a newer value stays
-                // pending for its own timer run and keeps showing.
-                if (_pendingSetpoint == pending)
+                // pending for its own timer run and keeps showing. The lock keeps a queue from
+                // landing between the compare and the clear.
+                lock (_stateLock)
                 {
-                    _pendingSetpoint = null;
+                    if (_pendingSetpoint == pending)
+                    {
+                        _pendingSetpoint = null;
+                    }
                 }
                 // Rebuilds from _pod so the UI shows the reported target, or the newer pending
                 // value if one exists.
