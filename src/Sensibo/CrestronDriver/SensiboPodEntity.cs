@@ -71,12 +71,12 @@ namespace EvvoNia.Sensibo.CrestronDriver
         /// Replaced on each UpdateFromPod; RefreshPresentation always rebuilds from whichever pod
         /// is current, including after a failed send.
         /// </summary>
-        private EvvoNia.Sensibo.Core.SensiboPod _pod;
+        private SensiboPod _pod;
         /// <summary>
         /// Latest view; the command handlers read options, buttons, setpoint step and range from it
         /// at call time.
         /// </summary>
-        private EvvoNia.Sensibo.Core.PodView _view;
+        private PodView _view;
         /// <summary>
         /// Empty until the first UpdateDefinitions, so the first build always runs and is not
         /// logged as a change.
@@ -125,7 +125,7 @@ namespace EvvoNia.Sensibo.CrestronDriver
         /// The order matters: grids must be registered before ApplyView, because PublishGrid
         /// indexes _gridValues by id and would throw for an id never added.
         /// </summary>
-        public SensiboPodEntity(string controllerId, EvvoNia.Sensibo.Core.SensiboPod pod,
+        public SensiboPodEntity(string controllerId, SensiboPod pod,
             SensiboPlatformDriver platform, DriverControllerLogger logger,
             DriverImplementationResources resources, string driverDataDirectoryPath, string driverLogId)
             : base(controllerId)
@@ -577,7 +577,7 @@ namespace EvvoNia.Sensibo.CrestronDriver
         /// Logs only on alive-state transitions. The new pod is stored before refreshing, so the
         /// view is built from it.
         /// </summary>
-        public void UpdateFromPod(EvvoNia.Sensibo.Core.SensiboPod pod)
+        public void UpdateFromPod(SensiboPod pod)
         {
             if (pod.IsAlive != _pod.IsAlive)
             {
@@ -603,7 +603,7 @@ namespace EvvoNia.Sensibo.CrestronDriver
         /// Definitions are rebuilt before values are published. The changed event is raised outside
         /// the lock, and only after Start.
         /// </summary>
-        private void ApplyView(EvvoNia.Sensibo.Core.PodView view)
+        private void ApplyView(PodView view)
         {
             bool definitionsChanged;
             lock (_stateLock)
@@ -657,7 +657,7 @@ namespace EvvoNia.Sensibo.CrestronDriver
         /// redefined only when this key changes, so routine polls cost one string comparison. Min
         /// and max are formatted with the current culture.
         /// </summary>
-        private bool UpdateDefinitions(EvvoNia.Sensibo.Core.PodView view)
+        private bool UpdateDefinitions(PodView view)
         {
             var key = string.Join("|", new[]
             {
@@ -739,7 +739,7 @@ namespace EvvoNia.Sensibo.CrestronDriver
         /// rebuilds from _pod to undo the optimistic value; on success the state waits for the next
         /// poll.
         /// </summary>
-        private void Send(Func<EvvoNia.Sensibo.Core.SensiboPod, EvvoNia.Sensibo.Core.AcState> build, string operation)
+        private void Send(Func<SensiboPod, AcState> build, string operation)
         {
             Task.Run(async () =>
             {
